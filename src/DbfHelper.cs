@@ -7,7 +7,6 @@ using Realisable.Utils;
 using System.Diagnostics;
 using System.Data;
 using System.Data.OleDb;
-using Realisable.Sage.Connector.ProData;
 using System.Xml;
 using Realisable.Utils.DTO;
 

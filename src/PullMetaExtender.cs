@@ -38,7 +38,7 @@ namespace ObviNo.Connectors.DBF
             get
             {
                 // A new Bitmap is built from the embedded resource on every read of this property.
-                byte[] byteArray = ResourceHelper.GetEmbeddedResource("ProLogoPull-lrg.bmp", GetType().Assembly);
+                var byteArray = ResourceHelper.GetEmbeddedResource("ProLogoPull-lrg.bmp", GetType().Assembly);
                 Bitmap bitmap = new Bitmap(byteArray);
                 return bitmap;
             }

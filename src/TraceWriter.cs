@@ -56,6 +56,15 @@ namespace ObviNo.Connectors.DBF
             Write(string.Format(MESSAGE_FORMAT, "ERROR", message), memberName, sourceFilePath, sourceLineNumber);
         }
 
+        /// <summary>
+        /// Formats the message and then calls the caller-info overload, which records this method
+        /// as the caller.
+        /// </summary>
+        public static void Write(string message, params object[] values)
+        {
+            Write(string.Format(message, values));
+        }
+
         public static void Write(string message, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
         {
             if (Trace)
