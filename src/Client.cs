@@ -356,6 +356,7 @@ namespace ObviNo.Connectors.DBF
                     {
                         int lastSono = result + 1; // increment by one
                         this.ExecuteNonQuery(string.Format("UPDATE sysdata SET int1={0} WHERE sysid='{1}'", lastSono, sysid));
+                        _Sysdata = null;
 
                         return lastSono;
                     }

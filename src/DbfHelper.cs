@@ -369,6 +369,7 @@ namespace ObviNo.Connectors.DBF
                         int nextSonum = result + 1;
                         // Update database
                         ExecuteNonQuery(String.Format("UPDATE sysdata SET int1={0} WHERE sysid='{1}'", nextSonum, clean(sysid)));
+                        _Sysdata = null;
                         return nextSonum;
                     }
                 }

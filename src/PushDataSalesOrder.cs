@@ -145,6 +145,7 @@ namespace ObviNo.Connectors.DBF
 
                     ProTable soaddr = new ProTable("soaddr");
                     helper.PopulateProTableWithDefaults(ref soaddr);
+                    helper.PopulateProTableFromTransaction(ref soaddr, transaction);
                     soaddr.SetValue("sono", _newSono);
 
                     ProTable socomm = new ProTable("socomm");
@@ -205,7 +206,7 @@ namespace ObviNo.Connectors.DBF
                     helper.PopulateProTableFromTransaction(ref somast, transaction);
 
                     // insert sales order header
-                    if (helper.Insert(somast))
+                    if (helper.Insert(somast) && helper.Insert(soaddr) && helper.Insert(socomm))
                     {
                         // Writes the generated number back so the audit record shows it.
                         if (transaction.HasField("sono"))
@@ -259,7 +260,7 @@ namespace ObviNo.Connectors.DBF
             {
                 if (_iterator.Item().TransactionId != SALES_INV_HDR)
                 {
-
+                    _iterator.MoveParent();
                 }
             }
         }
