@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using System.Xml;
 using Microsoft.Data.Sqlite;
@@ -31,7 +32,7 @@ namespace ObviNo.Connectors.DBF.Tests
         public static DataTable Query(SystemConnectorDTO system, string sql)
         {
             var table = new DataTable();
-            using (var connection = new SqliteConnection("Data Source=" + system.ConnectionString.Split('=')[2]))
+            using (var connection = new SqliteConnection("Data Source=" + new DbConnectionStringBuilder { ConnectionString = system.ConnectionString }["Data Source"]))
             {
                 connection.Open();
                 var command = connection.CreateCommand();
