@@ -10,6 +10,7 @@ using Realisable.Data.Transform;
 using System.Xml;
 using System.IO;
 using System.Security.Cryptography;
+using System.Globalization;
 
 namespace ObviNo.Connectors.DBF
 {
@@ -541,10 +542,10 @@ namespace ObviNo.Connectors.DBF
         private DataTable GetTable(string tableName)
         {
             TraceWriter.Write(String.Format("GetTable({0})", tableName));
+            string query = GetQueryForTable(tableName);
             OleDbConnection connection = new OleDbConnection(_connectionString);
             connection.Open();
             DataTable result = new DataTable();
-            string query = GetQueryForTable(tableName);
             try
             {
                 OleDbCommand command = new OleDbCommand(query, connection);
@@ -554,6 +555,7 @@ namespace ObviNo.Connectors.DBF
             catch (Exception e)
             {
                 TraceWriter.WriteError(e.Message);
+                throw;
             }
             finally
             {
@@ -684,7 +686,7 @@ namespace ObviNo.Connectors.DBF
                     DateTime resultD;
                     if (DateTime.TryParse(value, out resultD))
                     {
-                        return String.Format("{{{0}}}", resultD);
+                        return String.Format(CultureInfo.InvariantCulture, "{{{0}}}", resultD);
                     }
                     else
                     {
@@ -695,7 +697,8 @@ namespace ObviNo.Connectors.DBF
                     decimal resultN;
                     if (decimal.TryParse(value, out resultN))
                     {
-                        return value;
+                        // The SQL takes a decimal point, whatever the culture's decimal separator.
+                        return value.Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".");
                     }
                     else
                     {
@@ -726,7 +729,7 @@ namespace ObviNo.Connectors.DBF
                     double resultB;
                     if (double.TryParse(value, out resultB))
                     {
-                        return value;
+                        return value.Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".");
                     }
                     else
                     {

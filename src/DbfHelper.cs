@@ -9,6 +9,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Xml;
 using Realisable.Utils.DTO;
+using System.Globalization;
 
 namespace ObviNo.Connectors.DBF
 {
@@ -467,7 +468,6 @@ namespace ObviNo.Connectors.DBF
 
             // Connect and query...
             OleDbConnection connection = new OleDbConnection(_connectionString);
-            connection.Open();
 
             DataTable table = new DataTable();
             string query = GetQueryForTable(tableName);
@@ -475,11 +475,17 @@ namespace ObviNo.Connectors.DBF
 
             OleDbCommand command = new OleDbCommand(query, connection);
             OleDbDataAdapter adapter = new OleDbDataAdapter(command);
-            adapter.Fill(table);
-
-            if (connection.State.Equals(ConnectionState.Open))
+            try
             {
-                connection.Close();
+                connection.Open();
+                adapter.Fill(table);
+            }
+            finally
+            {
+                if (connection.State.Equals(ConnectionState.Open))
+                {
+                    connection.Close();
+                }
             }
 
             var columns = table.Columns;
@@ -713,7 +719,7 @@ namespace ObviNo.Connectors.DBF
                     DateTime dateValue;
                     if (DateTime.TryParse(value, out dateValue))
                     {
-                        return "{" + dateValue + "}";
+                        return "{" + dateValue.ToString(CultureInfo.InvariantCulture) + "}";
                     }
                     else
                     {
@@ -724,7 +730,8 @@ namespace ObviNo.Connectors.DBF
                     decimal result;
                     if (decimal.TryParse(value, out result))
                     {
-                        return value;
+                        // The SQL takes a decimal point, whatever the culture's decimal separator.
+                        return value.Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".");
                     }
                     else
                     {
@@ -755,7 +762,7 @@ namespace ObviNo.Connectors.DBF
                     double doubleResult;
                     if (double.TryParse(value, out doubleResult) && !double.IsNaN(doubleResult) && !double.IsInfinity(doubleResult))
                     {
-                        return value;
+                        return value.Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".");
                     }
                     else
                     {

@@ -54,16 +54,16 @@ namespace ObviNo.Connectors.DBF
                 // flags.
                 if (_connectorSettings == null || _connectorSettings.SystemId != value.SystemId)
                 {
-                    _connectorSettings = value;
                     _updateFlag = new Dictionary<string, bool>();
 
-                    OpenConnection(_connectorSettings);
+                    OpenConnection(value);
                     var xmlmeta = _client.XmlDocumentPullMetaData();
                     CloseConnection();
 
                     var xmlDocument = new XmlDocument();
                     xmlDocument.LoadXml(xmlmeta);
                     _metaDocument = PullConnectorMetaGatherer.RetrieveMetaDocument(xmlDocument);
+                    _connectorSettings = value;
                 }
             }
         }

@@ -70,7 +70,7 @@ namespace ObviNo.Connectors.DBF
                         // This throw sits outside CreateEntry's try, so it ends the import
                         // whatever the configured error action, before any record is written.
                         throw new Exception(String.Format(
-                            "Invalid Data Structure. The Customer Import does not contain a [{0}] record.",
+                            "Invalid Data Structure. The Customer Import does not contain a [{1}] record.",
                             transaction.TransactionId, CUSTOMER_RECORD_ID));
                     }
                 }

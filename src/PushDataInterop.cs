@@ -3,7 +3,7 @@
  * definition, iterator, error action, update operation, system settings and audit controller.
  * Process then picks an import object from the transform's type option, initialises it with those
  * values and runs CreateTransactions. Any exception raised on that path is written to the trace
- * and not rethrown, so Process returns normally even when the import was aborted. The import
+ * and rethrown, so the caller learns that the import failed or was aborted. The import
  * object is disposed afterwards when it implements IDisposable.
  */
 using System;
@@ -62,10 +62,11 @@ namespace ObviNo.Connectors.DBF
             catch (Exception ex)
             {
                 // This catches failed type conversion, unsupported import types, invalid record
-                // structure and records rethrown under the Abort error action alike, and traces
-                // only the message.
+                // structure and records rethrown under the Abort error action alike, traces the
+                // message and rethrows.
                 TraceWriter.Write("PushDataInterop.Process(EXCEPTION) - START / FINISH"); ;
                 TraceWriter.Write("PushDataInterop.Process(EXCEPTION) - {0}", ex.Message);
+                throw;
             }
             finally
             {
@@ -113,7 +114,7 @@ namespace ObviNo.Connectors.DBF
             //Convert to enum
             var importType = importTypeString.ConvertTo<ImportTypeEnum>();
             // Customers maps to PushDataCustomer and SalesOrder to PushDataSalesOrder. Any other
-            // converted value ends in NotImplementedException, which Process catches and traces.
+            // converted value ends in NotImplementedException, which Process traces and rethrows.
             switch (importType)
             {
                 case ImportTypeEnum.Customers:

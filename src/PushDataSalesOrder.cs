@@ -125,6 +125,7 @@ namespace ObviNo.Connectors.DBF
                 // Line numbers restart for each order, so the first detail line gets transeq "
                 // 1".
                 lineNum = 0;
+                _arcust_gllink = _deflink3;
                 ProTable somast = new ProTable("somast");
 
                 // get custno to check if user has record on system
@@ -184,8 +185,8 @@ namespace ObviNo.Connectors.DBF
                         {
                             somast.SetValue("terr", dictionaryForARCUST["terr"]);
                         }
-                        // This also replaces the default used for each line's glsale; it is never
-                        // reset, so a later customer with no gllink inherits this value.
+                        // This also replaces the default used for each line's glsale; it is reset
+                        // for each order, so a later customer with no gllink gets the default.
                         if (dictionaryForARCUST.ContainsKey("gllink"))
                         {
                             _arcust_gllink = dictionaryForARCUST["gllink"];
@@ -213,6 +214,10 @@ namespace ObviNo.Connectors.DBF
                         {
                             transaction.SetFieldValue("sono", _newSono, true);
                         }
+                    }
+                    else
+                    {
+                        throw new Exception("SOMAST insert failed.");
                     }
                 }
                 else

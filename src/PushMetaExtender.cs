@@ -38,9 +38,7 @@ namespace ObviNo.Connectors.DBF
                 //Only if not already Intialised
                 if (_connectorSettings == null || _connectorSettings.SystemId != value.SystemId)
                 {
-                    _connectorSettings = value;
-
-                    OpenConnection(_connectorSettings);
+                    OpenConnection(value);
                     var xmlDocument = _client.XmlDocumentPushMetaData();
                     CloseConnection();
 
@@ -49,6 +47,7 @@ namespace ObviNo.Connectors.DBF
                     oXmlDocument.LoadXml(xmlDocument);
 
                     _metaDocument = new MetaDataDocument(oXmlDocument);
+                    _connectorSettings = value;
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace Host
             }
             else if (args.Length >= 5 && args[0] == "push")
             {
-                Push(args[1], args[2], Settings(args[3], args[4]), args.Length > 5 ? args[5] : "Abort");
+                return Push(args[1], args[2], Settings(args[3], args[4]), args.Length > 5 ? args[5] : "Abort");
             }
             else if (args.Length == 4 && args[0] == "table")
             {
@@ -83,19 +83,28 @@ namespace Host
             }
         }
 
-        static void Push(string importType, string fileName, SystemConnectorDTO system, string errorAction)
+        static int Push(string importType, string fileName, SystemConnectorDTO system, string errorAction)
         {
             var transformDefinition = new TransformDefinition { TransformId = "Host" };
             transformDefinition.Options[GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT] = importType;
             var transactions = new XmlDocument();
             transactions.Load(fileName);
             var auditLog = new TransformAuditLog();
+            int result = 0;
 
             using (var process = new PushDataInterop())
             {
                 process.Initialise(transformDefinition, new TransactionIterator(transactions), false,
                     errorAction.ConvertTo<eTransformErrorAction>(), default(eERPUpdateOperation), system, auditLog);
-                process.Process();
+                try
+                {
+                    process.Process();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(String.Format("Import failed: {0}", ex.Message));
+                    result = 1;
+                }
             }
 
             Console.WriteLine(String.Format("{0} audit events:", auditLog.Events.Count));
@@ -103,6 +112,7 @@ namespace Host
             {
                 Console.WriteLine(auditEvent);
             }
+            return result;
         }
     }
 }

@@ -62,8 +62,8 @@ namespace System.Data.OleDb
 
         /// <summary>
         /// Rewrites only what SQLite cannot read, and never inside a quoted string: a table named
-        /// by its .dbf path becomes the file's base name, a {date} literal a quoted
-        /// 'yyyy-MM-dd HH:mm:ss', and .T. and .F. become 1 and 0.
+        /// by its .dbf path becomes the file's base name, a {date} literal (read as the provider's
+        /// American dates are) a quoted 'yyyy-MM-dd HH:mm:ss', and .T. and .F. become 1 and 0.
         /// </summary>
         internal static string ToSqlite(string query)
         {
@@ -73,7 +73,7 @@ namespace System.Data.OleDb
                 parts[i] = Regex.Replace(parts[i], @"[^\s,()]+\.dbf\b", table => Path.GetFileNameWithoutExtension(table.Value.Replace('\\', '/')), RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\.T\.", "1", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\.F\.", "0", RegexOptions.IgnoreCase);
-                parts[i] = Regex.Replace(parts[i], @"\{([^}]*)\}", date => DateTime.Parse(date.Groups[1].Value).ToString("\\'yyyy-MM-dd HH:mm:ss\\'", CultureInfo.InvariantCulture));
+                parts[i] = Regex.Replace(parts[i], @"\{([^}]*)\}", date => DateTime.Parse(date.Groups[1].Value, CultureInfo.InvariantCulture).ToString("\\'yyyy-MM-dd HH:mm:ss\\'", CultureInfo.InvariantCulture));
             }
             return String.Concat(parts);
         }
@@ -90,6 +90,11 @@ namespace System.Data.OleDb
 
         public int Fill(DataTable table)
         {
+            // As System.Data's OleDbCommand does, an empty query is refused, not run as nothing.
+            if (String.IsNullOrEmpty(_command.Command.CommandText))
+            {
+                throw new InvalidOperationException("Fill: CommandText property has not been initialized");
+            }
             using (var reader = _command.Command.ExecuteReader())
             {
                 table.Load(reader);

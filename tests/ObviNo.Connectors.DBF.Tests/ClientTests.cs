@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
@@ -25,7 +27,29 @@ namespace ObviNo.Connectors.DBF.Tests
         }
 
         [Fact]
-        public void InsertWritesQuotedTextDatesAndLogicals()
+        public void BothHelpersFailOnATableTheyCannotRead()
+        {
+            var system = ProData.Create();
+            var helper = new DbfHelper();
+            helper.Connect(system);
+            ProData.Query(system, "DROP TABLE soaddr01");
+
+            Assert.ThrowsAny<Exception>(() => new Client(system).XmlDocumentTable("soaddr"));
+            Assert.ThrowsAny<Exception>(() => helper.xmlDocumentTable("soaddr"));
+        }
+
+        [Fact]
+        public void DbfHelperGivesTheNextOrderNumberEachTime()
+        {
+            var helper = new DbfHelper();
+            helper.Connect(ProData.Create());
+
+            Assert.Equal(1001, helper.GetNextSono());
+            Assert.Equal(1002, helper.GetNextSono());
+        }
+
+        [Fact]
+        public void InsertWritesQuotedTextDatesNumbersAndLogicalsInAnyCulture()
         {
             var system = ProData.Create();
             var client = new Client(system);
@@ -33,12 +57,22 @@ namespace ObviNo.Connectors.DBF.Tests
             client.PopulateProTableWithDefaults(ref somast);
             somast.SetValue("custno", "O'NEIL");
             somast.SetValue("ordate", new DateTime(2026, 12, 18, 9, 30, 0));
+            somast.SetValue("disc", 2.5m);
             somast.SetValue("prnpktk", true);
-
-            Assert.True(client.Insert(somast));
-            var row = ProData.Query(system, "SELECT custno, ordate, prnpktk FROM somast01").Rows[0];
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(client.Insert(somast));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            var row = ProData.Query(system, "SELECT custno, ordate, disc, prnpktk FROM somast01").Rows[0];
             Assert.Equal("O'NEIL", row["custno"]);
             Assert.Equal("2026-12-18 09:30:00", row["ordate"]);
+            Assert.Equal(2.5, row["disc"]);
             Assert.Equal(1L, row["prnpktk"]);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Realisable.Connectors;
+using Realisable.Utils.DTO;
 using Xunit;
 
 namespace ObviNo.Connectors.DBF.Tests
@@ -59,6 +60,17 @@ namespace ObviNo.Connectors.DBF.Tests
             Assert.Contains("custno", views["SalesOrder"]);
             Assert.Contains("address1", views["SalesOrder"]);
             Assert.Contains("qtyord", views["SalesOrderDetail"]);
+        }
+
+        [Fact]
+        public void PushExtenderLoadsItsImportsOnceTheSettingsWork()
+        {
+            var system = ProData.Create();
+            var extender = new PushMetaExtender();
+
+            Assert.ThrowsAny<Exception>(() => extender.ConnectorSettings = new SystemConnectorDTO { SystemId = system.SystemId, ConnectionString = "Provider=VFPOLEDB.1;Data Source=missing.db", Company = system.Company });
+            extender.ConnectorSettings = system;
+            Assert.Equal(3, extender.PermittedImports.Count());
         }
     }
 }

@@ -42,13 +42,13 @@ namespace ObviNo.Connectors.DBF.Tests
             return table;
         }
 
-        public static TransformAuditLog Push(SystemConnectorDTO system, string importType, eTransformErrorAction errorAction, string transactions)
+        public static TransformAuditLog Push(SystemConnectorDTO system, string importType, eTransformErrorAction errorAction, string transactions, TransformAuditLog auditLog = null)
         {
             var transformDefinition = new TransformDefinition { TransformId = "test" };
             transformDefinition.Options[GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT] = importType;
             var document = new XmlDocument();
             document.LoadXml("<Transactions>" + transactions + "</Transactions>");
-            var auditLog = new TransformAuditLog();
+            auditLog = auditLog ?? new TransformAuditLog();
             var process = new PushDataInterop();
             process.Initialise(transformDefinition, new TransactionIterator(document), false, errorAction, default(eERPUpdateOperation), system, auditLog);
             process.Process();

@@ -1,5 +1,7 @@
+using System;
 using System.Data;
 using System.Linq;
+using Realisable.Data.Transform;
 using Realisable.Resources;
 using Xunit;
 
@@ -32,11 +34,13 @@ namespace ObviNo.Connectors.DBF.Tests
         public void ACustomerValueThatDoesNotParseIsLoggedByTheErrorAction(eTransformErrorAction errorAction, string nextTerritory)
         {
             var system = ProData.Create();
+            var audit = new TransformAuditLog();
 
-            var audit = ProData.Push(system, CUSTOMERS, errorAction,
+            var failure = Record.Exception(() => ProData.Push(system, CUSTOMERS, errorAction,
                 "<Transaction id='Customers'><Field name='custno' value='ACME' /><Field name='pdisc' value='lots' /></Transaction>" +
-                "<Transaction id='Customers'><Field name='custno' value='BETA' /><Field name='terr' value='NW' /></Transaction>");
+                "<Transaction id='Customers'><Field name='custno' value='BETA' /><Field name='terr' value='NW' /></Transaction>", audit));
 
+            Assert.Equal(errorAction == eTransformErrorAction.Abort, failure != null);
             var error = audit.Events.Find(e => e.Kind == "Error");
             Assert.Equal("ACME", error.Transaction.GetValue("custno"));
             Assert.EndsWith("Unable to parse 'lots' to Decimal.", error.Message);
@@ -47,21 +51,24 @@ namespace ObviNo.Connectors.DBF.Tests
         public void AnImportOfAnotherRecordWritesNothing()
         {
             var system = ProData.Create();
+            var audit = new TransformAuditLog();
 
-            var audit = ProData.Push(system, CUSTOMERS, eTransformErrorAction.Continue,
-                "<Transaction id='SalesOrder'><Field name='custno' value='NEWCO' /></Transaction>");
+            var error = Assert.Throws<Exception>(() => ProData.Push(system, CUSTOMERS, eTransformErrorAction.Continue,
+                "<Transaction id='SalesOrder'><Field name='custno' value='NEWCO' /></Transaction>", audit));
 
+            Assert.Equal("Invalid Data Structure. The Customer Import does not contain a [Customers] record.", error.Message);
             Assert.Empty(audit.Events);
             Assert.Equal(2L, ProData.Query(system, "SELECT COUNT(*) AS n FROM arcust01").Rows[0]["n"]);
         }
 
         [Fact]
-        public void AnUnsupportedImportTypeIsTracedAndWritesNothing()
+        public void AnUnsupportedImportTypeFailsIsTracedAndWritesNothing()
         {
             var system = ProData.Create();
+            var audit = new TransformAuditLog();
 
-            var audit = ProData.Push(system, ITEMS, eTransformErrorAction.Continue,
-                "<Transaction id='Items'><Field name='sku' value='WIDGET' /></Transaction>");
+            Assert.Throws<NotImplementedException>(() => ProData.Push(system, ITEMS, eTransformErrorAction.Continue,
+                "<Transaction id='Items'><Field name='sku' value='WIDGET' /></Transaction>", audit));
 
             Assert.Empty(audit.Events);
             Assert.Contains(System.IO.File.ReadLines("SageProLog.txt"), line => line.Contains("We do not support Import Type '4'"));
