@@ -14,8 +14,8 @@ namespace ObviNo.Connectors.DBF
     /// </summary>
     class PushDataSalesOrder: IImportProcess, IDisposable
     {
-        const string SALES_INV_HDR = "SalesOrder";
-        const string SALES_INV_DTL = "SalesOrderDetail";
+        const string SALES_ORDER_HDR = "SalesOrder";
+        const string SALES_ORDER_DTL = "SalesOrderDetail";
 
         // Initialisation and transform variables
         private string _transformId;
@@ -75,8 +75,8 @@ namespace ObviNo.Connectors.DBF
                 int counter = 0;
 
                 // Load default information
-                sysdataICDic = helper.GetSysdataDictionaryForSysid("IC");
-                sysdataARDic = helper.GetSysdataDictionaryForSysid("AR");
+                sysdataICDic = _client.GetSysdataDictionaryForSysid("IC");
+                sysdataARDic = _client.GetSysdataDictionaryForSysid("AR");
                 _stkloc = sysdataICDic["str1"].Substring(0, 6);
                 _decprc = sysdataICDic["str3"].Substring(6, 1);
                 _shiptyp = sysdataICDic["str6"].Substring(0, 15);
@@ -102,11 +102,11 @@ namespace ObviNo.Connectors.DBF
                     // are still processed as headers.
                     if (counter == 0)
                     {
-                        if (t.TransactionId != SALES_INV_HDR)
+                        if (t.TransactionId != SALES_ORDER_HDR)
                         {
                             // Only placeholder {1} is used, so the message shows the expected
                             // name, not the id that was read.
-                            throw new Exception(string.Format("Invalid Data Structure. The Sales Invoice Import does not contain a [{1}] record.", t.TransactionId, SALES_INV_HDR));
+                            throw new Exception(string.Format("Invalid Data Structure. The Sales Invoice Import does not contain a [{1}] record.", t.TransactionId, SALES_ORDER_HDR));
                         }
                     }
                     _wrapper.AuditController.OnProcess(_transformId, t);
@@ -133,33 +133,33 @@ namespace ObviNo.Connectors.DBF
                 {
                     // Assign values neccessary for sonos at this point
                     // Get custno from transaction
-                    _custno = (transaction.GetValue("custno")).ToString();
+                    _custno = transaction.GetValue("custno").ToString();
 
                     // Get new sono
-                    _newSono = string.Format("{0,10}", helper.GetNextSono().ToString());
-                    helper.PopulateProTableWithDefaults(ref somast);
+                    _newSono = string.Format("{0,10}", _client.GetNextSono());
+                    _client.PopulateProTableWithDefaults(ref somast);
                     somast.SetValue("sono", _newSono);
                     somast.SetValue("custno", _custno);
-                    somast.SetValue("fob", helper.GetFOB());
+                    somast.SetValue("fob", _client.GetFOB());
                     somast.SetValue("defloc", _stkloc);
                     somast.SetValue("glarec", _glarec);
 
                     ProTable soaddr = new ProTable("soaddr");
-                    helper.PopulateProTableWithDefaults(ref soaddr);
-                    helper.PopulateProTableFromTransaction(ref soaddr, transaction);
+                    _client.PopulateProTableWithDefaults(ref soaddr);
+                    _client.PopulateProTableFromTransaction(ref soaddr, transaction);
                     soaddr.SetValue("sono", _newSono);
 
                     ProTable socomm = new ProTable("socomm");
-                    helper.PopulateProTableWithDefaults(ref socomm);
+                    _client.PopulateProTableWithDefaults(ref socomm);
                     socomm.SetValue("sono", _newSono);
 
                     // need to get some info
-                    DataTable dt = helper.GetARCUSTForCustno(_custno);
+                    DataTable dt = _client.GetARCUSTForCustno(_custno);
                     // Zero or several customer matches both count as not found and throw, which
                     // stops the order before any header is written.
                     if (dt.Rows.Count == 1)
                     {
-                        Dictionary<string, string> dictionaryForARCUST = helper.GetDictionaryFromDataTableOnlyRow(dt);
+                        Dictionary<string, string> dictionaryForARCUST = _client.GetDictionaryFromDataTableOnlyRow(dt);
 
                         if (dictionaryForARCUST.ContainsKey("pterms"))
                         {
@@ -204,10 +204,10 @@ namespace ObviNo.Connectors.DBF
                     }
                     // Transaction fields are applied after all defaults, so values in the import
                     // win over customer and system defaults.
-                    helper.PopulateProTableFromTransaction(ref somast, transaction);
+                    _client.PopulateProTableFromTransaction(ref somast, transaction);
 
                     // insert sales order header
-                    if (helper.Insert(somast) && helper.Insert(soaddr) && helper.Insert(socomm))
+                    if (_client.Insert(somast) && _client.Insert(soaddr) && _client.Insert(socomm))
                     {
                         // Writes the generated number back so the audit record shows it.
                         if (transaction.HasField("sono"))
@@ -225,16 +225,14 @@ namespace ObviNo.Connectors.DBF
                     throw new Exception("'Custno' field not set.");
                 }
 
-                // Now process the child records (SALES_INV_DTL)
-                if (_iterator.HasChild(SALES_INV_DTL))
+                // Now process the child records (SALES_ORDER_DTL)
+                if (_iterator.HasChild(SALES_ORDER_DTL))
                 {
-                    if (_iterator.MoveChild(SALES_INV_DTL))
+                    if (_iterator.MoveChild(SALES_ORDER_DTL))
                     {
 
-                        int counter = 0;
                         while (_iterator.Read())
                         {
-                            counter++;
                             CreateDetailEntry(somast, _iterator.Item());
                         }
                         // Returns to the header level so the outer Read continues with the next
@@ -263,7 +261,7 @@ namespace ObviNo.Connectors.DBF
             }
             finally
             {
-                if (_iterator.Item().TransactionId != SALES_INV_HDR)
+                if (_iterator.Item().TransactionId != SALES_ORDER_HDR)
                 {
                     _iterator.MoveParent();
                 }
@@ -281,7 +279,7 @@ namespace ObviNo.Connectors.DBF
                 lineNum++;
 
                 ProTable sotran = new ProTable("sotran");
-                helper.PopulateProTableWithDefaults(ref sotran);
+                _client.PopulateProTableWithDefaults(ref sotran);
                 // set values neccessary to link records
                 sotran.SetValue("sono", somast.GetValue("sono"));
                 sotran.SetValue("custno", somast.GetValue("custno"));
@@ -323,10 +321,10 @@ namespace ObviNo.Connectors.DBF
                 if (transaction.HasField("item") && transaction.IsFieldSet("item"))
                 {
                     string item = transaction.GetValue("item").ToString();
-                    DataTable dt = helper.GetICITEMForItem(item);
+                    DataTable dt = _client.GetICITEMForItem(item);
                     if (dt != null && dt.Rows != null && dt.Rows.Count == 1)
                     {
-                        Dictionary<string, string> dictionaryForICITEM = helper.GetDictionaryFromDataTableOnlyRow(dt);
+                        Dictionary<string, string> dictionaryForICITEM = _client.GetDictionaryFromDataTableOnlyRow(dt);
 
                         if (dictionaryForICITEM.Count > 0)
                         {
@@ -363,10 +361,10 @@ namespace ObviNo.Connectors.DBF
                         }
                     }
                     // need to check if there is an item location entry for this item and if gllink is set, used that
-                    DataTable dtICILOC = helper.GetICILOCForItem(item);
+                    DataTable dtICILOC = _client.GetICILOCForItem(item);
                     if (dtICILOC != null && dtICILOC.Rows != null && dtICILOC.Rows.Count == 1)
                     {
-                        Dictionary<string, string> dictionaryForICILOC = helper.GetDictionaryFromDataTableOnlyRow(dtICILOC);
+                        Dictionary<string, string> dictionaryForICILOC = _client.GetDictionaryFromDataTableOnlyRow(dtICILOC);
 
                         if (dictionaryForICILOC.Count > 0)
                         {
@@ -383,9 +381,9 @@ namespace ObviNo.Connectors.DBF
 
                     // Transaction fields are applied last, so they override the ICITEM and ICILOC
                     // values.
-                    helper.PopulateProTableFromTransaction(ref sotran, transaction);
+                    _client.PopulateProTableFromTransaction(ref sotran, transaction);
 
-                    if (helper.Insert(sotran))
+                    if (_client.Insert(sotran))
                     {
                         if (transaction.HasField("sono"))
                         {
@@ -417,7 +415,7 @@ namespace ObviNo.Connectors.DBF
 
         private void Logon(SystemConnectorDTO system)
         {
-            helper.Connect(system);
+            _client.Connect(system);
         }
 
         private void DisposeObj(IDisposable obj)
@@ -438,7 +436,7 @@ namespace ObviNo.Connectors.DBF
             GC.SuppressFinalize(this);
         }
 
-        Client helper = new Client();
+        Client _client = new Client();
         #endregion
 
 
