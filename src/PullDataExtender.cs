@@ -38,8 +38,7 @@ namespace ObviNo.Connectors.DBF {
             get 
             {
                 // Get bitmap from embedded resources
-                Bitmap bitmap = new Bitmap(ResourceHelper.GetEmbeddedResource(CONNECTOR_BITMAP, GetType().Assembly));
-                return bitmap;
+                return new Bitmap(ResourceHelper.GetEmbeddedResource(CONNECTOR_BITMAP, GetType().Assembly));
             } 
         }
         public List<string> CustomRecordAttributes

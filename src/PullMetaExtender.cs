@@ -38,9 +38,7 @@ namespace ObviNo.Connectors.DBF
             get
             {
                 // A new Bitmap is built from the embedded resource on every read of this property.
-                var byteArray = ResourceHelper.GetEmbeddedResource("ProLogoPull-lrg.bmp", GetType().Assembly);
-                Bitmap bitmap = new Bitmap(byteArray);
-                return bitmap;
+                return new Bitmap(ResourceHelper.GetEmbeddedResource(Constants.PULL_CONNECTOR_ICON, GetType().Assembly));
             }
         }
 
@@ -149,7 +147,7 @@ namespace ObviNo.Connectors.DBF
 
         public string PrettifiedConnectorName(string language)
         {
-            return "Sage Pro DBF Connector";
+            return Constants.CONNECTOR_NAME;
         }
 
         #endregion

@@ -27,7 +27,7 @@ namespace ObviNo.Connectors.DBF
         public Bitmap ConnectorBitmap
         {
             // Builds a new Bitmap on every read from the embedded resource.
-            get { return new Bitmap(ResourceHelper.GetEmbeddedResource("ProLogoPush-lrg.bmp", GetType().Assembly)); }
+            get { return new Bitmap(ResourceHelper.GetEmbeddedResource(Constants.PUSH_CONNECTOR_ICON, GetType().Assembly)); }
         }
 
         public SystemConnectorDTO ConnectorSettings
@@ -39,14 +39,14 @@ namespace ObviNo.Connectors.DBF
                 if (_connectorSettings == null || _connectorSettings.SystemId != value.SystemId)
                 {
                     OpenConnection(value);
-                    var xmlDocument = _client.XmlDocumentPushMetaData();
+                    var xmlmeta = _client.XmlDocumentPushMetaData();
                     CloseConnection();
 
-                    XmlDocument oXmlDocument = new XmlDocument();
+                    XmlDocument xmlDocument = new XmlDocument();
 
-                    oXmlDocument.LoadXml(xmlDocument);
+                    xmlDocument.LoadXml(xmlmeta);
 
-                    _metaDocument = new MetaDataDocument(oXmlDocument);
+                    _metaDocument = new MetaDataDocument(xmlDocument);
                     _connectorSettings = value;
                 }
             }
@@ -72,7 +72,6 @@ namespace ObviNo.Connectors.DBF
                 // still null.
                 foreach (var record in _metaDocument[_currentImportId])
                 {
-                    string importId = _currentImportId + "-" + record.Id;
                     var fields = record.Fields;
                     foreach (var field in fields)
                     {
@@ -118,7 +117,7 @@ namespace ObviNo.Connectors.DBF
 
         public string PrettifiedConnectorName(string language)
         {
-            return "Sage Pro DBF Connector";
+            return Constants.CONNECTOR_NAME;
         }
 
         private void OpenConnection(SystemConnectorDTO system)
