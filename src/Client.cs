@@ -140,7 +140,6 @@ namespace ObviNo.Connectors.DBF
                     string tableLocation = row["cdosdbf"].ToString().Trim();
                     string root = Path.GetPathRoot(tableLocation);
                     string fieldName = row["Fldsid"].ToString().ToLower().Trim();
-                    string fieldDescrip = row["descrip"].ToString().ToLower().Trim();
                     string fieldType = row["dtype"].ToString().Trim();
 
                     if (!string.IsNullOrEmpty(_uncPath))
@@ -639,7 +638,6 @@ namespace ObviNo.Connectors.DBF
                     foreach (KeyValuePair<string, object> pair in proTable.FieldDictionary)
                     {
                         string fieldName = pair.Key;
-                        string fieldType = GetType(proTable.Name, fieldName);
                         fieldValues.Add(String.Format("{0} = {1}", fieldName, GetValueByType(proTable.Name, fieldName, proTable.GetValue(fieldName).ToString())));
                     }
                     result.Append(String.Join(", ", fieldValues.ToArray()));
@@ -661,10 +659,10 @@ namespace ObviNo.Connectors.DBF
                 List<string> values = new List<string>();
 
                 result.Append(String.Format("INSERT INTO {0} (", GetTableLocation(proTable.Name)));
-                foreach (string pair in proTable.GetKeys())
+                foreach (string key in proTable.GetKeys())
                 {
-                    columns.Add(pair);
-                    values.Add(GetValueByType(proTable.Name, pair, proTable.GetValue(pair).ToString()));
+                    columns.Add(key);
+                    values.Add(GetValueByType(proTable.Name, key, proTable.GetValue(key).ToString()));
                 }
 
                 result.Append(String.Join(", ", columns.ToArray()));

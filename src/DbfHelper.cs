@@ -128,7 +128,6 @@ namespace ObviNo.Connectors.DBF
                     fullPath = string.Format("{0}{1}{2}.dbf", fullPath.Replace(root, _uncPath), tableName, _companyId);
 
                     string fieldName = row["Fldsid"].ToString().ToLower().Trim();
-                    string fieldDesc = row["descrip"].ToString().ToLower().Trim();
                     string fieldType = row["dtype"].ToString().Trim();
 
                     DBFField dbfField = new DBFField(fieldName, fieldType);
@@ -253,10 +252,10 @@ namespace ObviNo.Connectors.DBF
         {
             TraceWriter.Write("GetQueryForTable({0})", tableName);
             string result = string.Empty;
-            DBFTable dataTable = GetSingleTable(tableName);
-            if (dataTable != null && !string.IsNullOrEmpty(dataTable.Location))
+            DBFTable table = GetSingleTable(tableName);
+            if (table != null && !string.IsNullOrEmpty(table.Location))
             {
-                result = "SELECT * FROM " + dataTable.Location;
+                result = "SELECT * FROM " + table.Location;
             }
             TraceWriter.Write("GetQueryForTable({0}) - END", tableName);
             return result;
@@ -278,12 +277,12 @@ namespace ObviNo.Connectors.DBF
         {
             TraceWriter.Write("GetColumnsFromTable({0})", tableName);
 
-            DBFTable dataTable = GetSingleTable(tableName);
+            DBFTable table = GetSingleTable(tableName);
 
-            if (dataTable != null)
+            if (table != null)
             {
                 List<string> result = new List<string>();
-                foreach (DBFField column in dataTable.Fields)
+                foreach (DBFField column in table.Fields)
                 {
                     result.Add(column.Name);
                 }
@@ -298,10 +297,10 @@ namespace ObviNo.Connectors.DBF
         public int GetRowCountFromQuery(string query)
         {
             TraceWriter.Write("GetRowCountFromQuery({0})", query);
-            DataTable row = GetTableFromQuery(query);
+            DataTable result = GetTableFromQuery(query);
 
             TraceWriter.Write("GetRowCountFromQuery({0}) - END", query);
-            return row.Rows.Count;
+            return result.Rows.Count;
         }
 
         public DBFTable GetSingleTable(string tableName)
@@ -408,11 +407,11 @@ namespace ObviNo.Connectors.DBF
             XmlElement salesOrderImport = doc.NewImportElement("3", "1", "Sales Order");
             importsNode.AppendChild(salesOrderImport);
             // Node for views
-            XmlElement salesOrderViewsNode = doc.CreateElement("VIEWS");
-            salesOrderImport.AppendChild(salesOrderViewsNode);
+            XmlElement viewsNode = doc.CreateElement("VIEWS");
+            salesOrderImport.AppendChild(viewsNode);
 
             XmlElement salesOrderView = doc.NewViewElement("", "SalesOrder", "true", "Sales Order");
-            salesOrderViewsNode.AppendChild(salesOrderView);
+            viewsNode.AppendChild(salesOrderView);
             // Append columns from som_mast
             List<string> columnsFromSOMast = GetColumnsFromTable("somast");
             doc.AppendFieldElements(salesOrderView, columnsFromSOMast);
@@ -420,26 +419,26 @@ namespace ObviNo.Connectors.DBF
             doc.AppendFieldElements(salesOrderView, columnsFromSOAddress);
 
             XmlElement salesOrderDetailView = doc.NewViewElement("SalesOrder", "SalesOrderDetail", "false", "Sales Order Detail");
-            salesOrderViewsNode.AppendChild(salesOrderDetailView);
+            viewsNode.AppendChild(salesOrderDetailView);
             List<string> columnsFromSOTran = GetColumnsFromTable("sotran");
             doc.AppendFieldElements(salesOrderDetailView, columnsFromSOTran);
 
             XmlElement customerImport = doc.NewImportElement("2", "3", "Customers");
             importsNode.AppendChild(customerImport);
-            salesOrderViewsNode = doc.CreateElement("VIEWS");
-            customerImport.AppendChild(salesOrderViewsNode);
+            viewsNode = doc.CreateElement("VIEWS");
+            customerImport.AppendChild(viewsNode);
             XmlElement customerView = doc.NewViewElement("", "Customers", "false", "Customers");
-            salesOrderViewsNode.AppendChild(customerView);
+            viewsNode.AppendChild(customerView);
             // Append columns from Customers
             List<string> customerCols = GetColumnsFromTable("arcust");
             doc.AppendFieldElements(customerView, customerCols);
 
             XmlElement itemImport = doc.NewImportElement("4", "1", "Items");
             importsNode.AppendChild(itemImport);
-            salesOrderViewsNode = doc.CreateElement("VIEWS");
-            itemImport.AppendChild(salesOrderViewsNode);
+            viewsNode = doc.CreateElement("VIEWS");
+            itemImport.AppendChild(viewsNode);
             XmlElement itemView = doc.NewViewElement("", "Items", "false", "Items");
-            salesOrderViewsNode.AppendChild(itemView);
+            viewsNode.AppendChild(itemView);
             // Append columns from Items
             List<string> itemCols = new List<string>();
             itemCols.Add("sku");
@@ -626,10 +625,10 @@ namespace ObviNo.Connectors.DBF
 
         public string GetType(string tableName, string fieldName)
         {
-            DBFTable dataTable = GetTable(tableName);
-            if (dataTable != null && dataTable.Fields != null)
+            DBFTable table = GetTable(tableName);
+            if (table != null && table.Fields != null)
             {
-                foreach (var column in dataTable.Fields)
+                foreach (var column in table.Fields)
                 {
                     if (column.Name == fieldName.ToLower())
                     {
@@ -655,8 +654,6 @@ namespace ObviNo.Connectors.DBF
                     foreach (KeyValuePair<string, Object> entry in proTable.FieldDictionary)
                     {
                         string fieldName = entry.Key;
-
-                        string fieldType = GetType(proTable.Name, fieldName);
 
                         fieldList.Add(string.Format("{0} = {1}", fieldName, GetValueByType(proTable.Name, fieldName, proTable.GetValue(fieldName).ToString())));
                     }
@@ -795,12 +792,12 @@ namespace ObviNo.Connectors.DBF
         {
             if (table != null && !string.IsNullOrEmpty(table.Name))
             {
-                DBFTable dataTable = GetTable(table.Name);
+                DBFTable dataDictionaryTable = GetTable(table.Name);
 
                 // Initialize values to defaults
-                if (dataTable != null && dataTable.Fields != null)
+                if (dataDictionaryTable != null && dataDictionaryTable.Fields != null)
                 {
-                    foreach (DBFField column in dataTable.Fields)
+                    foreach (DBFField column in dataDictionaryTable.Fields)
                     {
                         if (column.DType == "C")
                         {
