@@ -64,7 +64,7 @@ namespace ObviNo.Connectors.DBF
                 // This catches failed type conversion, unsupported import types, invalid record
                 // structure and records rethrown under the Abort error action alike, traces the
                 // message and rethrows.
-                TraceWriter.Write("PushDataInterop.Process(EXCEPTION) - START / FINISH"); ;
+                TraceWriter.Write("PushDataInterop.Process(EXCEPTION) - START / FINISH");
                 TraceWriter.Write("PushDataInterop.Process(EXCEPTION) - {0}", ex.Message);
                 throw;
             }
